@@ -1,0 +1,16 @@
+using System.Windows.Input;
+using DevExpress.Mvvm;
+
+namespace Welnevel.Ted.Installer.ViewModels {
+    public class WelcomeViewModel : NavigationViewModelBase {
+        public WelcomeViewModel() {
+            NavigateToRegistrationViewCommand = new DelegateCommand(NavigateToInstallView);
+        }
+
+        public ICommand NavigateToRegistrationViewCommand { get; private set; }
+
+        private void NavigateToInstallView() {
+            GetService<INavigationService>().Navigate("RegistrationView", null, ((ISupportParentViewModel)this).ParentViewModel);
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using System.CodeDom.Compiler;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Welnevel.Ted.Installer.Views
+{
+    public partial class CompletedView : UserControl
+    {
+        /// <summary>
+        /// Loads the XAML-defined content, which declares no child elements.
+        /// </summary>
+        public CompletedView()
+        {
+            this.InitializeComponent();
+        }
+    }
+}

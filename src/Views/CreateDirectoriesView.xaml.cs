@@ -1,0 +1,17 @@
+using System.CodeDom.Compiler;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Welnevel.Ted.Installer.Views
+{
+    public partial class CreateDirectoriesView : UserControl
+    {
+        /// <summary>
+        /// Loads the XAML-defined content. The markup itself declares no child elements.
+        /// </summary>
+        public CreateDirectoriesView()
+        {
+            this.InitializeComponent();
+        }
+    }
+}
