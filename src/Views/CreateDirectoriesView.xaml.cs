@@ -7,7 +7,7 @@ namespace Welnevel.Ted.Installer.Views
     public partial class CreateDirectoriesView : UserControl
     {
         /// <summary>
-        /// Loads the XAML-defined content. The markup itself declares no child elements.
+        /// Loads the XAML-defined content.
         /// </summary>
         public CreateDirectoriesView()
         {

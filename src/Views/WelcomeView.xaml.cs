@@ -7,7 +7,7 @@ namespace Welnevel.Ted.Installer.Views
     public partial class WelcomeView : UserControl
     {
         /// <summary>
-        /// Loads the XAML-defined content, which declares no child elements.
+        /// Loads the XAML-defined content.
         /// </summary>
         public WelcomeView()
         {
