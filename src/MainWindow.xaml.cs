@@ -37,6 +37,7 @@ namespace Welnevel.Ted.Installer
 
         protected override void OnStartup(StartupEventArgs e)
         {
+            NlogConfig("Welnevel.Ted.Installer");
             Current.DispatcherUnhandledException += Current_DispatcherUnhandledException;
             System.Threading.Tasks.TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
 
