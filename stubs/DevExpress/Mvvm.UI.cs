@@ -5,7 +5,6 @@ using System.Collections.Specialized;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Input;
-using DevExpress.Mvvm;
 
 namespace DevExpress.Mvvm.UI
 {
