@@ -29,7 +29,7 @@ namespace Welnevel.Ted.Installer.ViewModels {
         public static RegistrationViewModel Instance => _instance ?? (_instance = new RegistrationViewModel());
 
         private RegistrationViewModel() {
-            _emailRegEx = new Regex(@"[a-zA-Z0-9._%+-]+@[a-zA-Z0-9.-]+\.[a-zA-Z]{2,4}");
+            _emailRegEx = new Regex(@"^[a-zA-Z0-9._%+-]+@[a-zA-Z0-9.-]+\.[a-zA-Z]{2,}$");
             NavigateToCreateDirectoriesViewCommand = new DelegateCommand(
                 () => GetService<INavigationService>().Navigate("CreateDirectoriesView", new MailAddress(Email, Name), ((ISupportParentViewModel)this).ParentViewModel),
                 () => !string.IsNullOrEmpty(Name) && IsValidEmailAddress(Email));

@@ -46,6 +46,10 @@ namespace Welnevel.Ted.Installer.Tests
             registration.Name = "Jan Novák";
             registration.Email = "jan.novak@example";
             Assert.False(next.CanExecute(null));
+            registration.Email = "jan novak@example.com";
+            Assert.False(next.CanExecute(null));
+            registration.Email = "jan.novak@firma.online";
+            Assert.True(next.CanExecute(null));
             registration.Email = "jan.novak@example.com";
             Assert.True(next.CanExecute(null));
 
