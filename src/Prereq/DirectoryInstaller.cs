@@ -91,7 +91,7 @@ namespace Welnevel.Ted.Installer.Prereq {
             _logger.Debug("+");
             var networkShare = new ManagementClass("Win32_Share");
             foreach (var share in networkShare.GetInstances().Cast<ManagementObject>()) {
-                if (Convert.ToString(share["Name"]).Equals(shareName)) {
+                if (Convert.ToString(share["Name"]).Equals(shareName, StringComparison.InvariantCultureIgnoreCase)) {
                     var result = share.InvokeMethod("Delete", new object[] { });
                     if (Convert.ToInt32(result) != 0) {
                         throw new Exception($"Unable to unshare TED-directory! Error code={result}");
