@@ -103,7 +103,7 @@ namespace Welnevel.Ted.Installer.ViewModels {
 
         private void CancelInstallation() {
             if (_isInstallationRunning) {
-                _iphm.CancelAsync();
+                _iphm?.CancelAsync();
             }
             ClearInstallation();
         }
@@ -188,6 +188,8 @@ namespace Welnevel.Ted.Installer.ViewModels {
                 _isEditorInstalled = true;
                 InstallProgress = 50;
                 InstallHint = "Inicializuji instalaci aplikace T-Manager...";
+                _iphm.Dispose();
+                _iphm = null;
                 InstallApplication(GetManifestUri(ManagerManifestPath, ManagerManifestName));
             }
             _logger.Debug(".");
