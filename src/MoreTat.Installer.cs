@@ -70,11 +70,14 @@ namespace Welnevel.Ted.Installer
             public ComputerInformation(IPInfo ipInfo)
             {
                 var computerInfo = new ComputerInfo();
-                var mos = new ManagementObjectSearcher("select * from Win32_Processor");
-                var processors = mos.Get().Cast<ManagementObject>();
-                // First throws if WMI returns no Win32_Processor instance. Only the first
-                // processor is reported on multi-socket machines.
-                var processor = processors.First();
+                ManagementObject processor;
+                using (var mos = new ManagementObjectSearcher("select * from Win32_Processor"))
+                using (var processors = mos.Get())
+                {
+                    // First throws if WMI returns no Win32_Processor instance. Only the first
+                    // processor is reported on multi-socket machines.
+                    processor = processors.Cast<ManagementObject>().First();
+                }
 
                 this.MachineName = Environment.MachineName;
                 this.Domain = Environment.UserDomainName;

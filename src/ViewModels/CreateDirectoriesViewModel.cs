@@ -82,18 +82,19 @@ namespace Welnevel.Ted.Installer.ViewModels {
             else {
                 args = $"-prereq {QuoteArgument(userMail.Address)} {QuoteArgument(userMail.DisplayName)} {QuoteArgument(TedWorkingDirectoryPath)} {QuoteArgument(TedShareName)}"; 
             }
-            Process installProcess = new Process {
+            using (Process installProcess = new Process {
                 StartInfo = {
                     FileName = exePath.LocalPath,
                     Verb = "runas",
                     Arguments = args
                 }
-            };
-            _logger.Debug("start installProcess");
-            installProcess.Start();
-            installProcess.WaitForExit(MaxTimeToWait);
-            _logger.Debug($". exit code:{installProcess.ExitCode} hasExited:{installProcess.HasExited}");
-            return installProcess.ExitCode;
+            }) {
+                _logger.Debug("start installProcess");
+                installProcess.Start();
+                installProcess.WaitForExit(MaxTimeToWait);
+                _logger.Debug($". exit code:{installProcess.ExitCode} hasExited:{installProcess.HasExited}");
+                return installProcess.ExitCode;
+            }
         }
 
         private static string QuoteArgument(string value) {
@@ -126,7 +127,7 @@ namespace Welnevel.Ted.Installer.ViewModels {
                 case Int32.MinValue: 
                     return "Instalace byla přerušena uživatelem!";
                 case 1:
-                    return "Nepodařilo se vytvořit adresář 'D:\\TED', který TED potřebuje pro svůj běh.";
+                    return $"Nepodařilo se vytvořit adresář '{TedWorkingDirectoryPath}', který TED potřebuje pro svůj běh.";
                 case 2:
                     return "Nepodařilo se nainstalovat mapové fonty, které TED potřebuje pro svůj běh.";
                 default:
