@@ -41,13 +41,13 @@ namespace Welnevel.Ted.Installer
             Current.DispatcherUnhandledException += Current_DispatcherUnhandledException;
             System.Threading.Tasks.TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
 
-            // Expected form: -prereq <address> <displayName> [x name email]. With three or four
-            // arguments, name and email stay null.
+            // Expected form: -prereq <address> <displayName> [<folder> <share>]. With three or four
+            // arguments, the folder and share stay null.
             if (e.Args.Length > 2)
             {
                 if (e.Args[0].Equals("-prereq", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    // Index 2 is unused here. Name and email need at least five arguments.
+                    // Index 2 is the display name. The folder and share need at least five arguments.
                     string name = e.Args.Length > 4 ? e.Args[3] : null;
                     string email = e.Args.Length > 4 ? e.Args[4] : null;
                     // The prerequisite installer's result becomes the process exit code, and no
