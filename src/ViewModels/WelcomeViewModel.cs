@@ -4,12 +4,12 @@ using DevExpress.Mvvm;
 namespace Welnevel.Ted.Installer.ViewModels {
     public class WelcomeViewModel : NavigationViewModelBase {
         public WelcomeViewModel() {
-            NavigateToRegistrationViewCommand = new DelegateCommand(NavigateToInstallView);
+            NavigateToRegistrationViewCommand = new DelegateCommand(NavigateToRegistrationView);
         }
 
         public ICommand NavigateToRegistrationViewCommand { get; private set; }
 
-        private void NavigateToInstallView() {
+        private void NavigateToRegistrationView() {
             GetService<INavigationService>().Navigate("RegistrationView", null, ((ISupportParentViewModel)this).ParentViewModel);
         }
     }
