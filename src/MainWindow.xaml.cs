@@ -48,11 +48,11 @@ namespace Welnevel.Ted.Installer
                 if (e.Args[0].Equals("-prereq", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Index 2 is the display name. The folder and share need at least five arguments.
-                    string name = e.Args.Length > 4 ? e.Args[3] : null;
-                    string email = e.Args.Length > 4 ? e.Args[4] : null;
+                    string tedFolder = e.Args.Length > 4 ? e.Args[3] : null;
+                    string shareName = e.Args.Length > 4 ? e.Args[4] : null;
                     // The prerequisite installer's result becomes the process exit code, and no
                     // window is shown.
-                    Environment.Exit(Prereq.PrereqInstaller.InstallPrerequisities(new System.Net.Mail.MailAddress(e.Args[1], e.Args[2]), name, email));
+                    Environment.Exit(Prereq.PrereqInstaller.InstallPrerequisities(new System.Net.Mail.MailAddress(e.Args[1], e.Args[2]), tedFolder, shareName));
                     return;
                 }
             }
@@ -102,8 +102,8 @@ namespace Welnevel.Ted.Installer
                 Layout = @"${date:format=:yyyy-MM-dd\ HH\:mm\:ss} ${level:uppercase=true} - ${callsite:includeSourcePath=false}: ${message} ${exception:format=tostring}"
             };
             configuration.AddTarget("logfile", file);
-            var rule2 = new NLog.Config.LoggingRule("*", NLog.LogLevel.Debug, file);
-            configuration.LoggingRules.Add(rule2);
+            var rule = new NLog.Config.LoggingRule("*", NLog.LogLevel.Debug, file);
+            configuration.LoggingRules.Add(rule);
             NLog.LogManager.Configuration = configuration;
 
             _logger = NLog.LogManager.GetCurrentClassLogger();
