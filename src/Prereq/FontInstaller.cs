@@ -64,7 +64,7 @@ namespace Welnevel.Ted.Installer.Prereq
             var fontsPath = GetFontsPath();
 
             var fontPath = Path.Combine(fontsPath, fontFileName);
-            var fontState = Path.Combine(fontsPath, $"{fontName}.FOT");
+            var fontResourceFilePath = Path.Combine(fontsPath, $"{fontName}.FOT");
 
             _logger.Debug($"fontName:{fontName} fontFileName:{fontFileName} fontsPath:{fontsPath}");
 
@@ -80,10 +80,10 @@ namespace Welnevel.Ted.Installer.Prereq
                 }
 
                 _logger.Debug("CreateScalableFontResource");
-                CreateScalableFontResource(0, fontState, fontPath, string.Empty);
+                CreateScalableFontResource(0, fontResourceFilePath, fontPath, string.Empty);
 
                 _logger.Debug("AddFontResource");
-                AddFontResource(fontState);
+                AddFontResource(fontResourceFilePath);
                 // This reads the last Win32 error right after the call, because any later P/Invoke
                 // could overwrite it. The AddFontResource return value is not checked.
                 int lastError = Marshal.GetLastWin32Error();
@@ -99,7 +99,7 @@ namespace Welnevel.Ted.Installer.Prereq
                 Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion\Fonts", $"{fontName} (TrueType)", fontFileName, RegistryValueKind.String);
 
                 // This broadcasts WM_FONTCHANGE so running applications reload their font lists.
-                SendMessage(HWND_BROADCAST, WM_FONTCHANGE, new IntPtr(0), new IntPtr(0)); ;
+                SendMessage(HWND_BROADCAST, WM_FONTCHANGE, IntPtr.Zero, IntPtr.Zero);
                 _logger.Debug(".");
             }
         }
