@@ -56,21 +56,21 @@ namespace Welnevel.Ted.Installer.Prereq {
 
         private static void CreateShare(string path, string shareName) {
             _logger.Debug($"+ path:{path} shareName:{shareName}");
-            var sharePath = new ManagementClass("win32_share");
-            var parameters = sharePath.GetMethodParameters("Create");
+            var shareClass = new ManagementClass("win32_share");
+            var parameters = shareClass.GetMethodParameters("Create");
             parameters["Description"] = "TED share (Example Maps Ltd.)";
             parameters["Name"] = shareName;
             parameters["Path"] = path;
             parameters["Type"] = 0;
             parameters["MaximumAllowed"] = null;
             parameters["Password"] = null;
-            var accessAll = (SecurityIdentifier)new NTAccount(null, "EVERYONE").Translate(typeof(SecurityIdentifier));
-            var accessAllRights = new byte[accessAll.BinaryLength];
-            accessAll.GetBinaryForm(accessAllRights, 0);
+            var everyoneSid = (SecurityIdentifier)new NTAccount(null, "EVERYONE").Translate(typeof(SecurityIdentifier));
+            var everyoneSidBytes = new byte[everyoneSid.BinaryLength];
+            everyoneSid.GetBinaryForm(everyoneSidBytes, 0);
             ManagementObject everyone = new ManagementClass("Win32_Trustee");
             everyone["Domain"] = null;
             everyone["Name"] = "EVERYONE";
-            everyone["SID"] = accessAllRights;
+            everyone["SID"] = everyoneSidBytes;
             ManagementObject fullAccess = new ManagementClass("Win32_Ace");
             fullAccess["AccessMask"] = 0x1FF1FF;
             fullAccess["AceFlags"] = AceFlags.ObjectInherit | AceFlags.ContainerInherit;
@@ -80,7 +80,7 @@ namespace Welnevel.Ted.Installer.Prereq {
             securityDescriptor["ControlFlags"] = 4; //SE_DACL_PRESENT 
             securityDescriptor["DACL"] = new object[] { fullAccess };
             parameters["Access"] = securityDescriptor;
-            var outParams = sharePath.InvokeMethod("Create", parameters, null);
+            var outParams = shareClass.InvokeMethod("Create", parameters, null);
             if ((outParams == null) || ((uint)outParams.Properties["ReturnValue"].Value != 0)) {
                 throw new Exception($"Unable to share TED-directory! Error code={(outParams != null ? outParams.Properties["ReturnValue"].Value : "-")}");
             }
