@@ -36,7 +36,7 @@ namespace Welnevel.Ted.Installer.ViewModels {
         }
 
         private bool IsValidEmailAddress(string email) {
-            return (!string.IsNullOrEmpty(@email)) && (_emailRegEx.IsMatch(email));
+            return (!string.IsNullOrEmpty(email)) && (_emailRegEx.IsMatch(email));
         }
     }
 }
