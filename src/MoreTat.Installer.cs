@@ -255,13 +255,13 @@ namespace Welnevel.Ted.Installer
             {
                 using (var client = new WebClient())
                 {
-                    var info = client.DownloadStringTaskAsync("http://ip-api.com/json");
+                    var download = client.DownloadStringTaskAsync("http://ip-api.com/json");
                     // The download and a 10-second delay race each other. The download is not
                     // cancelled, but the WebClient is disposed on return.
-                    var completedTask = await Task.WhenAny(info, Task.Delay(10000));
-                    if (completedTask == info)
+                    var completedTask = await Task.WhenAny(download, Task.Delay(10000));
+                    if (completedTask == download)
                     {
-                        return JsonConvert.DeserializeObject<IPInfo>(info.Result);
+                        return JsonConvert.DeserializeObject<IPInfo>(download.Result);
                     }
                     _logger.Error("Timeout (10s) pri volani sluzby http://ip-api.com/json");
                     // These placeholders keep machine details in the report. Query stays null, and
