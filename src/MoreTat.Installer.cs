@@ -37,7 +37,7 @@ namespace Welnevel.Ted.Installer
     }
 
     /// <summary>
-    /// Welnevel.Ted.Installer
+    /// Sends the registration mail and the error reports, with details of this machine.
     /// </summary>
     public static class InstallManager
     {
