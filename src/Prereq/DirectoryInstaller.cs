@@ -89,8 +89,8 @@ namespace Welnevel.Ted.Installer.Prereq {
 
         private static void DeleteShare(string shareName) {
             _logger.Debug("+");
-            var networkShare = new ManagementClass("Win32_Share");
-            foreach (var share in networkShare.GetInstances().Cast<ManagementObject>()) {
+            var shareClass = new ManagementClass("Win32_Share");
+            foreach (var share in shareClass.GetInstances().Cast<ManagementObject>()) {
                 if (Convert.ToString(share["Name"]).Equals(shareName, StringComparison.InvariantCultureIgnoreCase)) {
                     var result = share.InvokeMethod("Delete", new object[] { });
                     if (Convert.ToInt32(result) != 0) {
